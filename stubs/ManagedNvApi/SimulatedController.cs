@@ -10,10 +10,22 @@ namespace ManagedNvApi
 	{
 		private const byte ReadInformation = 0xB1;
 		private const byte EnableWrite = 0xB2;
+		private const byte EraseAP = 0xB3;
+		private const byte EraseSector = 0xB4;
+		private const byte Checksum = 0xB5;
+		private const byte FlashAddress = 0xB6;
+		private const byte FlashData = 0xB7;
 		private const byte ReadConfiguration = 0xBA;
 		private const byte E221_ICX3 = 3;
+		// The application flash: six sectors from AP_BASE, written in 32-byte blocks.
+		private const int ApBase = 32768;
+		private const int SectorSize = 32768;
+		private const int SectorCount = 6;
+		private const int BlockSize = 32;
 
 		private readonly Dictionary<byte, byte[]> _images = new Dictionary<byte, byte[]>();
+		private readonly byte[] _apFlash = Erased(SectorCount * SectorSize);
+		private uint _checksum;
 
 		public SimulatedController()
 		{
@@ -40,6 +52,19 @@ namespace ManagedNvApi
 		public byte[] Image(byte reg)
 		{
 			byte[] image;
+			if (reg == FlashData)
+			{
+				image = new byte[BlockSize + 1];
+				image[0] = BlockSize;
+				var offset = ApOffset();
+				if (offset >= 0 && offset + BlockSize <= _apFlash.Length)
+				{
+					Array.Copy(_apFlash, offset, image, 1, BlockSize);
+				}
+
+				return image;
+			}
+
 			return _images.TryGetValue(reg, out image) ? (byte[])image.Clone() : new byte[0];
 		}
 
@@ -66,6 +91,70 @@ namespace ManagedNvApi
 						Put(reg, 0xFE, 0, 0, 0);
 					}
 					break;
+				case EraseAP:
+					if (IsKey(data, 0x35, 0xEB, 0xEB, 0x55))
+					{
+						Erase(_apFlash, 0, _apFlash.Length);
+						Put(reg, 0xFC, 0, 0, 0);
+					}
+					break;
+				case EraseSector:
+					if (data.Length == 5 && IsKey(data, 0xBA, data[2], 0xEB, 0x55) && data[2] >= 1 && data[2] <= SectorCount)
+					{
+						Erase(_apFlash, (data[2] - 1) * SectorSize, SectorSize);
+						Put(reg, 0xFC, data[2], 0, 0);
+					}
+					break;
+				case Checksum:
+					if (data.Length == 6 && data[1] == 0xBA)
+					{
+						_checksum = BitConverter.ToUInt32(data, 2);
+					}
+					PutChecksum();
+					break;
+				case FlashData:
+					var offset = ApOffset();
+					if (data.Length == BlockSize + 1 && offset >= 0 && offset + BlockSize <= _apFlash.Length)
+					{
+						Array.Copy(data, 1, _apFlash, offset, BlockSize);
+						for (int ii = 1; ii < data.Length; ii++)
+						{
+							_checksum += data[ii];
+						}
+						PutChecksum();
+						Put(FlashAddress, BitConverter.GetBytes((uint)(offset + ApBase + BlockSize)));
+					}
+					break;
+			}
+		}
+
+		private void PutChecksum()
+		{
+			var checksum = BitConverter.GetBytes(_checksum);
+			Put(Checksum, 0xFC, checksum[0], checksum[1], checksum[2], checksum[3]);
+		}
+
+		/// <summary>
+		/// Where the flash address register points in the application flash.
+		/// </summary>
+		private int ApOffset()
+		{
+			var image = Image(FlashAddress);
+			return image.Length == 5 ? (int)(BitConverter.ToUInt32(image, 1) - ApBase) : -1;
+		}
+
+		private static byte[] Erased(int size)
+		{
+			var flash = new byte[size];
+			Erase(flash, 0, size);
+			return flash;
+		}
+
+		private static void Erase(byte[] flash, int start, int count)
+		{
+			for (int ii = start; ii < start + count; ii++)
+			{
+				flash[ii] = 0xFF;
 			}
 		}
 
