@@ -8,6 +8,14 @@ namespace ManagedNvApi
 {
 	public class SimulatedController
 	{
+		private const byte SpiEraseSector = 0x40;
+		private const byte SpiSetFlashAddressData = 0x41;
+		private const byte SpiSetFlashAddress = 0x42;
+		private const byte SpiGetFlashData = 0x43;
+		private const byte SpiReadStatus = 0x47;
+		private const byte SpiCommandSuccess = 1;
+		private const byte SpiCommandFail = 2;
+		private const int SpiPageSize = 256;
 		private const byte ReadInformation = 0xB1;
 		private const byte EnableWrite = 0xB2;
 		private const byte EraseAP = 0xB3;
@@ -26,6 +34,9 @@ namespace ManagedNvApi
 		private readonly Dictionary<byte, byte[]> _images = new Dictionary<byte, byte[]>();
 		private readonly byte[] _apFlash = Erased(SectorCount * SectorSize);
 		private uint _checksum;
+		// The external SPI flash, 1 MiB; its erase sizes by the size byte 1, 2 and 3.
+		private readonly byte[] _externalFlash = Erased(0x100000);
+		private static readonly int[] SpiEraseSizes = { 4096, 32768, 65536 };
 
 		public SimulatedController()
 		{
@@ -64,6 +75,20 @@ namespace ManagedNvApi
 
 				return image;
 			}
+			if (reg == SpiGetFlashData)
+			{
+				// 255 for the length, the plain byte sum of the page, and the page.
+				image = new byte[SpiPageSize + 2];
+				image[0] = 255;
+				var address = SpiAddress(Image(SpiSetFlashAddress), 2, SpiPageSize);
+				if (address >= 0)
+				{
+					Array.Copy(_externalFlash, address, image, 2, SpiPageSize);
+				}
+				image[1] = Sum(image, 2, SpiPageSize);
+
+				return image;
+			}
 
 			return _images.TryGetValue(reg, out image) ? (byte[])image.Clone() : new byte[0];
 		}
@@ -90,6 +115,26 @@ namespace ManagedNvApi
 					{
 						Put(reg, 0xFE, 0, 0, 0);
 					}
+					break;
+				case SpiEraseSector:
+					// Size byte, address bytes and checksum sum to 0 mod 256.
+					var size = data.Length == 7 && Sum(data, 1, 6) == 0 && data[1] >= 1 && data[1] <= 3 ? SpiEraseSizes[data[1] - 1] : 0;
+					var start = size > 0 ? SpiAddress(data, 2, size) : -1;
+					if (start >= 0)
+					{
+						Erase(_externalFlash, start, size);
+					}
+					Put(SpiReadStatus, start >= 0 ? SpiCommandSuccess : SpiCommandFail);
+					break;
+				case SpiSetFlashAddressData:
+					// The address bytes and their checksum sum to 0; the data checksum is the plain sum.
+					var page = data.Length == SpiPageSize + 7 && Sum(data, 1, 5) == 0 &&
+						Sum(data, 7, SpiPageSize) == data[6] ? SpiAddress(data, 2, SpiPageSize) : -1;
+					if (page >= 0)
+					{
+						Array.Copy(data, 7, _externalFlash, page, SpiPageSize);
+					}
+					Put(SpiReadStatus, page >= 0 ? SpiCommandSuccess : SpiCommandFail);
 					break;
 				case EraseAP:
 					if (IsKey(data, 0x35, 0xEB, 0xEB, 0x55))
@@ -141,6 +186,26 @@ namespace ManagedNvApi
 		{
 			var image = Image(FlashAddress);
 			return image.Length == 5 ? (int)(BitConverter.ToUInt32(image, 1) - ApBase) : -1;
+		}
+
+		/// <summary>
+		/// The address at data[index] when count bytes from it lie in the external flash, else -1.
+		/// </summary>
+		private int SpiAddress(byte[] data, int index, int count)
+		{
+			var address = data.Length >= index + 4 ? BitConverter.ToUInt32(data, index) : uint.MaxValue;
+			return address + (long)count <= _externalFlash.Length ? (int)address : -1;
+		}
+
+		private static byte Sum(byte[] data, int start, int count)
+		{
+			byte total = 0;
+			for (int ii = start; ii < start + count; ii++)
+			{
+				total += data[ii];
+			}
+
+			return total;
 		}
 
 		private static byte[] Erased(int size)
