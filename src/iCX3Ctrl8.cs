@@ -48,6 +48,17 @@ namespace Library.Hardware.RTX30
 		{
 			min = max = def = 0;
 
+			switch ((Command)cmd)
+			{
+				case Command.Breathing: min = BreathingMin; max = BreathingMax; def = BreathingDef; break;
+				case Command.Rainbow: min = RainbowMin; max = RainbowMax; def = RainbowDef; break;
+				case Command.Pulse: min = PulseMin; max = PulseMax; def = PulseDef; break;
+				case Command.RainbowWave: min = RainbowWaveMin; max = RainbowWaveMax; def = RainbowWaveDef; break;
+				case Command.Wave: min = WaveMin; max = WaveMax; def = WaveDef; break;
+				case Command.Star: min = StarMin; max = StarMax; def = StarDef; break;
+				case Command.ColorStack: min = ColorStackMin; max = ColorStackMax; def = ColorStackDef; break;
+			}
+
 			return true;
 		}
 

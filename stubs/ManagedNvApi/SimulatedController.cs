@@ -37,6 +37,9 @@ namespace ManagedNvApi
 		// The external SPI flash, 1 MiB; its erase sizes by the size byte 1, 2 and 3.
 		private readonly byte[] _externalFlash = Erased(0x100000);
 		private static readonly int[] SpiEraseSizes = { 4096, 32768, 65536 };
+		// The LED mode and the colour-number registers: a byte 0xFF in a write keeps the byte
+		// stored before it.
+		private static readonly byte[] MergedRegisters = { 0xC0, 0xE5, 0xE6 };
 
 		public SimulatedController()
 		{
@@ -102,7 +105,19 @@ namespace ManagedNvApi
 
 		internal void Write(byte reg, byte[] data)
 		{
-			_images[reg] = (byte[])data.Clone();
+			var stored = (byte[])data.Clone();
+			if (Array.IndexOf(MergedRegisters, reg) >= 0)
+			{
+				var image = Image(reg);
+				for (int ii = 0; ii < stored.Length; ii++)
+				{
+					if (stored[ii] == 0xFF)
+					{
+						stored[ii] = ii < image.Length ? image[ii] : (byte)0;
+					}
+				}
+			}
+			_images[reg] = stored;
 
 			switch (reg)
 			{
