@@ -55,8 +55,8 @@ namespace Library.Hardware.RTX30
 		private NvApi _nvapi;
 
 		/// <summary>
-		/// These four delegates are assigned by Patch after a successful ReadInformation and stay
-		/// null until then, so calling one on an uninitialized instance throws.
+		/// These four delegates are bound to the original readers by the constructor, and Patch
+		/// rebinds them after a successful ReadInformation.
 		/// </summary>
 		public GetAllThermistorOffsetTemperatureFunc GetAllThermistorOffsetTemperature;
 		public GetFanControlFunc GetFanControl;
@@ -120,6 +120,7 @@ namespace Library.Hardware.RTX30
 			_gpuCount = _nvapi.GpuCount;
 			_portId = portId;
 			GpuIndex = gpuIndex;
+			Patch(new InformationProtocol());
 
 			if (_nvapi.IsInitialized && gpuIndex < _gpuCount)
 			{

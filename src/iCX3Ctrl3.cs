@@ -353,8 +353,7 @@ namespace Library.Hardware.RTX30
 		}
 		private void PatchKINGPIN(InformationProtocol protocol)
 		{
-			// Both parts are tested separately, so version 2.05 fails here because 5 < 26.
-			if (protocol.MajorVersion >= 1 && protocol.MinorVersion >= 26)
+			if (protocol.MajorVersion > 1 || (protocol.MajorVersion == 1 && protocol.MinorVersion >= 26))
 			{
 				GetFanControl = GetFanControlChecksum;
 				GetAllThermistorOffsetTemperature = GetAllThermistorOffsetTemperatureChecksum;

@@ -40,6 +40,8 @@ namespace ManagedNvApi
 		// The LED mode and the colour-number registers: a byte 0xFF in a write keeps the byte
 		// stored before it.
 		private static readonly byte[] MergedRegisters = { 0xC0, 0xE5, 0xE6 };
+		// Registers whose readings end with a checksum byte.
+		private static readonly byte[] ChecksummedRegisters = { 0x27, 0x28, 0x29, 0x2A, 0x2B, 0x54, 0x55, 0x56, 0x57, 0x66, 0x67, 0x87 };
 
 		public SimulatedController()
 		{
@@ -50,13 +52,19 @@ namespace ManagedNvApi
 		}
 
 		/// <summary>
-		/// Puts a reading into a register: the controller answers it with its length first.
+		/// Puts a reading into a register: the controller answers it with its length first and, on a
+		/// checksummed register, last the checksum byte that makes the payload and it sum to 0.
 		/// </summary>
 		public void Put(byte reg, params byte[] payload)
 		{
-			var image = new byte[payload.Length + 1];
-			image[0] = (byte)payload.Length;
+			var checksummed = Array.IndexOf(ChecksummedRegisters, reg) >= 0;
+			var image = new byte[payload.Length + (checksummed ? 2 : 1)];
+			image[0] = (byte)(image.Length - 1);
 			payload.CopyTo(image, 1);
+			if (checksummed)
+			{
+				image[image.Length - 1] = (byte)-Sum(payload, 0, payload.Length);
+			}
 			_images[reg] = image;
 		}
 
