@@ -37,9 +37,9 @@ namespace ManagedNvApi
 		// The external SPI flash, 1 MiB; its erase sizes by the size byte 1, 2 and 3.
 		private readonly byte[] _externalFlash = Erased(0x100000);
 		private static readonly int[] SpiEraseSizes = { 4096, 32768, 65536 };
-		// The LED mode and the colour-number registers: a byte 0xFF in a write keeps the byte
-		// stored before it.
-		private static readonly byte[] MergedRegisters = { 0xC0, 0xE5, 0xE6 };
+		// The LED mode, colour-number and used-flag registers: a byte 0xFF in a write keeps the
+		// byte stored before it, so a refresh request (all 0xFF) leaves the used flags.
+		private static readonly byte[] MergedRegisters = { 0xC0, 0xE5, 0xE6, 0x37, 0x3C };
 		// Registers whose readings end with a checksum byte.
 		private static readonly byte[] ChecksummedRegisters = { 0x27, 0x28, 0x29, 0x2A, 0x2B, 0x54, 0x55, 0x56, 0x57, 0x66, 0x67, 0x87 };
 
