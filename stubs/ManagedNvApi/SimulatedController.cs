@@ -79,7 +79,7 @@ namespace ManagedNvApi
 				image = new byte[BlockSize + 1];
 				image[0] = BlockSize;
 				var offset = ApOffset();
-				if (offset >= 0 && offset + BlockSize <= _apFlash.Length)
+				if (offset >= 0)
 				{
 					Array.Copy(_apFlash, offset, image, 1, BlockSize);
 				}
@@ -182,7 +182,7 @@ namespace ManagedNvApi
 					break;
 				case FlashData:
 					var offset = ApOffset();
-					if (data.Length == BlockSize + 1 && offset >= 0 && offset + BlockSize <= _apFlash.Length)
+					if (data.Length == BlockSize + 1 && offset >= 0)
 					{
 						Array.Copy(data, 1, _apFlash, offset, BlockSize);
 						for (int ii = 1; ii < data.Length; ii++)
@@ -203,12 +203,14 @@ namespace ManagedNvApi
 		}
 
 		/// <summary>
-		/// Where the flash address register points in the application flash.
+		/// Where the flash address register points in the application flash, when a block from
+		/// there lies in it, else -1.
 		/// </summary>
 		private int ApOffset()
 		{
 			var image = Image(FlashAddress);
-			return image.Length == 5 ? (int)(BitConverter.ToUInt32(image, 1) - ApBase) : -1;
+			var offset = image.Length == 5 ? BitConverter.ToUInt32(image, 1) - (long)ApBase : -1;
+			return offset >= 0 && offset + BlockSize <= _apFlash.Length ? (int)offset : -1;
 		}
 
 		/// <summary>
