@@ -143,8 +143,9 @@ namespace Library.Hardware.RTX30
 			bool ret = false;
 
 			var bWait = true;
+			var failCount = 0;
 			// Loops until the chip reports success or failure; a failing status read or an unknown
-			// status keeps polling with no delay and no limit.
+			// status is polled again after a pause, up to _tryCount times.
 			while (bWait)
 			{
 				if (SpiReadStatus(out SpiStatus status))
@@ -163,6 +164,12 @@ namespace Library.Hardware.RTX30
 							bWait = false;
 							return ret;
 					}
+				}
+
+				if (bWait)
+				{
+					System.Threading.Thread.Sleep(20);
+					bWait = ++failCount < _tryCount;
 				}
 			}
 

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Library.Interface;
 using Xunit;
 
@@ -45,6 +48,19 @@ namespace Library.Hardware.RTX30.Tests
 		{
 			Assert.True(Ctrl.WriteSector(0x2000, Data(512), true));
 			Assert.Equal(Data(512), ReadBack(0x2000, 512));
+		}
+
+		[Fact]
+		public void WaitingOnAnUnknownSpiStatusGivesUp()
+		{
+			Board.Put(0x47, 7);
+			var waitBusy = typeof(iCX3Ctrl).GetMethod("waitBusy", BindingFlags.NonPublic | BindingFlags.Instance);
+			var ready = true;
+			var waiter = new Thread(() => ready = (bool)waitBusy.Invoke(Ctrl, null)) { IsBackground = true };
+
+			waiter.Start();
+			Assert.True(waiter.Join(TimeSpan.FromSeconds(10)));
+			Assert.False(ready);
 		}
 
 		[Fact]
