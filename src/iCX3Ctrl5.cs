@@ -9,8 +9,7 @@ namespace Library.Hardware.RTX30
     public partial class iCX3Ctrl
 	{
 		/// <summary>
-		/// Static, so every instance on every GPU shares the bus lock. The generic NormalRead does
-		/// not take it.
+		/// Static, so every instance on every GPU shares the bus lock.
 		/// </summary>
 		private static readonly object _locker = new object();
 
@@ -114,7 +113,11 @@ namespace Library.Hardware.RTX30
 			var dataBytes = StructToByteArrayConverter.Serialize(data);
 			for (int tryCount = 0; tryCount < _tryCountRead; tryCount++)
 			{
-				ret = _nvapi.getNormalRead(GpuIndex, SlaveAddr, reg, dataBytes, _portId);
+				lock (_locker)
+				{
+					ret = _nvapi.getNormalRead(GpuIndex, SlaveAddr, reg, dataBytes, _portId);
+				}
+
 				if (ret)
 				{
 					data = StructToByteArrayConverter.Deserialize<T>(dataBytes);

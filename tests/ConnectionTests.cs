@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
 using Library.Interface;
 using Xunit;
 
@@ -57,6 +60,24 @@ namespace Library.Hardware.RTX30.Tests
 			expected[1] = 2;
 			expected[2] = 3;
 			Assert.Equal(expected, buffers);
+		}
+
+		[Fact]
+		public void GenericNormalReadWaitsForTheBusLock()
+		{
+			var locker = typeof(iCX3Ctrl).GetField("_locker", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			var protocol = new iCX3Ctrl.LoopBackProtocol();
+			var read = false;
+			var reader = new Thread(() => read = Ctrl.NormalRead(0x10, ref protocol));
+
+			lock (locker)
+			{
+				reader.Start();
+				Assert.False(reader.Join(TimeSpan.FromMilliseconds(500)));
+			}
+
+			Assert.True(reader.Join(TimeSpan.FromSeconds(10)));
+			Assert.True(read);
 		}
 
 		[Fact]
