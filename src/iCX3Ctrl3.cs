@@ -560,6 +560,10 @@ namespace Library.Hardware.RTX30
 					ThermsitorTemperatures[ii] = (float)(protocol.Data[ii] / 10.0);
 				}
 			}
+			else
+			{
+				ret = false;
+			}
 
 			return ret;
 		}
@@ -579,6 +583,10 @@ namespace Library.Hardware.RTX30
 				{
 					ThermsitorTemperatures[ii] = (float)(protocol.Data[ii] / 10.0);
 				}
+			}
+			else
+			{
+				ret = false;
 			}
 
 			return ret;
@@ -673,8 +681,6 @@ namespace Library.Hardware.RTX30
 
 			var protocol = new SpiGetFlashDataProtocol();
 			ret = NormalRead((byte)cmd, ref protocol);
-			// Returns true with the buffer unchanged when the data checksum fails; verifyData then
-			// compares against an empty list.
 			if (ret && protocol.Length == 255)
 			{
 				byte checksum = 0;
@@ -687,6 +693,10 @@ namespace Library.Hardware.RTX30
 				{
 					buffers.Clear();
 					buffers.AddRange(protocol.Data);
+				}
+				else
+				{
+					ret = false;
 				}
 			}
 			else
@@ -1374,7 +1384,6 @@ namespace Library.Hardware.RTX30
 
 			var protocol = new ReadINA3221Voltage();
 			var ret = NormalRead((byte)cmd, ref protocol);
-			// A checksum failure returns true but leaves the ref values unchanged.
 			if (ret && protocol.IsVerified)
 			{
 				ch1Voltage = protocol.ChannelShoutVoltage[0];
@@ -1384,6 +1393,10 @@ namespace Library.Hardware.RTX30
 				ch1BusVoltage = protocol.ChannelBusVoltage[0];
 				ch2BusVoltage = protocol.ChannelBusVoltage[1];
 				ch3BusVoltage = protocol.ChannelBusVoltage[2];
+			}
+			else
+			{
+				ret = false;
 			}
 
 			return ret;
@@ -1414,6 +1427,10 @@ namespace Library.Hardware.RTX30
 				ch2Watt = protocol.ch2Watt / 10f;
 				ch3Watt = protocol.ch3Watt / 10f;
 			}
+			else
+			{
+				ret = false;
+			}
 
 			return ret;
 		}
@@ -1431,6 +1448,10 @@ namespace Library.Hardware.RTX30
 				F12V_F = protocol.F12V_FWatt / 10f;
 				EXT8pin_3 = protocol.EXT8pin_3Watt / 10f;
 				TotalWatt = protocol.TotalWatt / 10f;
+			}
+			else
+			{
+				ret = false;
 			}
 
 			return ret;

@@ -37,6 +37,10 @@ namespace Library.Hardware.RTX30
 				dutyStatus = protocol.DutyStatus;
 				rpmStatus = protocol.RpmStatus;
 			}
+			else
+			{
+				ret = false;
+			}
 
 			return ret;
 		}
@@ -69,6 +73,10 @@ namespace Library.Hardware.RTX30
 				fanMode = protocol.FanMode;
 				dutyStatus = protocol.DutyStatus;
 				rpmStatus = protocol.RpmStatus;
+			}
+			else
+			{
+				ret = false;
 			}
 
 			return ret;

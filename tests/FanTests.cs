@@ -41,6 +41,7 @@ namespace Library.Hardware.RTX30.Tests
 		public void Fans0And1AreTakenOnlyInFactoryModeAndFan4IsRefused()
 		{
 			ushort tachometer = 0;
+			Board.Put(0x51, new byte[7]);
 
 			Assert.False(Ctrl.SetFanSpeed(0, 10));
 			Assert.False(Ctrl.GetFanTachometer(1, ref tachometer));
@@ -73,7 +74,7 @@ namespace Library.Hardware.RTX30.Tests
 			var reading = new iCX3Ctrl.FanControlProtocolChecksum { Length = 8, FanMode = FanModeFW.RpmSetting, DutyStatus = 9, RpmStatus = 300, Checksum = 1 };
 			Assert.True(Ctrl.NormalWrite(0x56, reading));
 
-			Assert.True(Ctrl.GetFanControl(2, out FanModeFW mode, out byte duty, out ushort rpm));
+			Assert.False(Ctrl.GetFanControl(2, out FanModeFW mode, out byte duty, out ushort rpm));
 			Assert.Equal(FanModeFW.Default, mode);
 			Assert.Equal(0, duty);
 			Assert.Equal(0, rpm);
