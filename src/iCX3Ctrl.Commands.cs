@@ -542,11 +542,11 @@ namespace Library.Hardware.RTX30
 		}
 
 		public delegate bool GetAllThermistorOffsetTemperatureFunc(out float[] temps);
-		private bool GetAllThermistorOffsetTemperatureOriginal(out float[] ThermsitorTemperatures)
+		private bool GetAllThermistorOffsetTemperatureOriginal(out float[] thermistorTemperatures)
 		{
 			var ret = false;
 			var cmd = Command.AllThermistorOffsetTemperature;
-			ThermsitorTemperatures = new float[9];
+			thermistorTemperatures = new float[9];
 
 			if (!IsInitialized) { return ret; }
 
@@ -554,10 +554,10 @@ namespace Library.Hardware.RTX30
 			ret = NormalRead((byte)cmd, ref protocol);
 			if (ret && protocol.Length == (byte)(Marshal.SizeOf(typeof(AllThermistorOffsetTemperatureProtocol)) - 1))
 			{
-				for(int ii = 0; ii < ThermsitorTemperatures.Length; ii++)
+				for(int ii = 0; ii < thermistorTemperatures.Length; ii++)
 				{
 					// The chip reports tenths of a degree: 253 becomes 25.3.
-					ThermsitorTemperatures[ii] = (float)(protocol.Data[ii] / 10.0);
+					thermistorTemperatures[ii] = (float)(protocol.Data[ii] / 10.0);
 				}
 			}
 			else
@@ -567,11 +567,11 @@ namespace Library.Hardware.RTX30
 
 			return ret;
 		}
-		private bool GetAllThermistorOffsetTemperatureChecksum(out float[] ThermsitorTemperatures)
+		private bool GetAllThermistorOffsetTemperatureChecksum(out float[] thermistorTemperatures)
 		{
 			var ret = false;
 			var cmd = Command.AllThermistorOffsetTemperatureChecksum;
-			ThermsitorTemperatures = new float[9];
+			thermistorTemperatures = new float[9];
 
 			if (!IsInitialized) { return ret; }
 
@@ -579,9 +579,9 @@ namespace Library.Hardware.RTX30
 			ret = NormalRead((byte)cmd, ref protocol);
 			if (ret && protocol.Length == (byte)(Marshal.SizeOf(typeof(AllThermistorOffsetTemperatureChecksumProtocol)) - 1) && protocol.IsVerified)
 			{
-				for (int ii = 0; ii < ThermsitorTemperatures.Length; ii++)
+				for (int ii = 0; ii < thermistorTemperatures.Length; ii++)
 				{
-					ThermsitorTemperatures[ii] = (float)(protocol.Data[ii] / 10.0);
+					thermistorTemperatures[ii] = (float)(protocol.Data[ii] / 10.0);
 				}
 			}
 			else
@@ -904,8 +904,8 @@ namespace Library.Hardware.RTX30
 
 			if (!IsInitialized) { return ret; }
 
-			var save = new AnimationMode[MAX_ANIMAION];
-			for (int ii = 0; ii < MAX_ANIMAION; ii++)
+			var save = new AnimationMode[MAX_ANIMATION];
+			for (int ii = 0; ii < MAX_ANIMATION; ii++)
 			{
 				if (modes.Count > ii)
 				{

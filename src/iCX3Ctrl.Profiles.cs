@@ -105,7 +105,7 @@ namespace Library.Hardware.RTX30
 			ref byte LL_NV, ref byte LL_MS)
 		{
 			var ret = false;
-			var cmd = Command.AllMUX4State;
+			var cmd = Command.All4MUXState;
 
 			if (!IsInitialized) { return ret; }
 

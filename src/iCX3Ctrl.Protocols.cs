@@ -584,7 +584,7 @@ namespace Library.Hardware.RTX30
         public class AnimationModeProtocol
         {
             public byte Length;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = MAX_ANIMAION)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = MAX_ANIMATION)]
             public AnimationMode[] Modes;
             public byte Restart;
 
@@ -593,7 +593,7 @@ namespace Library.Hardware.RTX30
             public AnimationModeProtocol(AnimationMode[] modes, byte restart)
             {
                 Length = (byte)(Marshal.SizeOf(typeof(AnimationModeProtocol)) - 1);
-                // The array is not copied or resized; it must have exactly MAX_ANIMAION entries,
+                // The array is not copied or resized; it must have exactly MAX_ANIMATION entries,
                 // as SetAnimationModes builds.
                 Modes = modes;
                 Restart = restart;
@@ -956,7 +956,7 @@ namespace Library.Hardware.RTX30
             TestPower12VAlertLED = 0x68,
 
             //MUX 0x86
-            AllMUX4State = 0x86,
+            All4MUXState = 0x86,
 
 			SaveNowProfile			   = 0x90,
             SaveDefaultProfiletoFlash  = 0x91,

@@ -12,7 +12,7 @@ namespace Library.Hardware.RTX30
 		/// </summary>
 		private const int MAX_LED_ZONE = 4;
 		private const int MAX_FAN = 4;
-		private const int MAX_ANIMAION = 9;
+		private const int MAX_ANIMATION = 9;
 		private const int MAX_PICTURE = 16;
 		private const int MAX_DISPLAY_ID = 16;
 		private const int LIGHTBAR_LED_MAX = 60;
