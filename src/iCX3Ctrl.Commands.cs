@@ -937,8 +937,7 @@ namespace Library.Hardware.RTX30
 
 			if (ret)
 			{
-				// RETRY_COUNT is used here only as a 10 ms delay.
-				System.Threading.Thread.Sleep(RETRY_COUNT);
+				System.Threading.Thread.Sleep(10);
 			}
 
 			protocol = new ThreeCommandProtocol();
@@ -1044,7 +1043,7 @@ namespace Library.Hardware.RTX30
 
 			if (ret)
 			{
-				System.Threading.Thread.Sleep(RETRY_COUNT);
+				System.Threading.Thread.Sleep(10);
 			}
 
 			protocol = new EightCommandProtocol();

@@ -37,7 +37,7 @@ namespace Library.Hardware.RTX30
 
 			if (ret)
 			{
-				System.Threading.Thread.Sleep(RETRY_COUNT);
+				System.Threading.Thread.Sleep(10);
 			}
 
 			return ret;
@@ -76,7 +76,7 @@ namespace Library.Hardware.RTX30
 
 				if (ret)
 				{
-					System.Threading.Thread.Sleep(RETRY_COUNT);
+					System.Threading.Thread.Sleep(10);
 				}
 			}
 
@@ -95,7 +95,7 @@ namespace Library.Hardware.RTX30
 
 			if (ret)
 			{
-				System.Threading.Thread.Sleep(RETRY_COUNT);
+				System.Threading.Thread.Sleep(10);
 			}
 
 			return ret;

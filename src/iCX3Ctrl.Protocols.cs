@@ -185,8 +185,8 @@ namespace Library.Hardware.RTX30
                     byte total = 0;
                     for (int ii = 0; ii < Data.Length; ii++)
                     {
-                        total += (byte)(Data[ii] / WriteDataSize);
-                        total += (byte)(Data[ii] % WriteDataSize);
+                        total += (byte)(Data[ii] / 256);
+                        total += (byte)(Data[ii] % 256);
                     }
 
                     total += (byte)Checksum;
@@ -242,12 +242,12 @@ namespace Library.Hardware.RTX30
                 {
                     byte total = 0;
                     total += (byte)FanMode;
-                    total += (byte)(RpmOffset / WriteDataSize);
-                    total += (byte)(RpmOffset % WriteDataSize);
+                    total += (byte)(RpmOffset / 256);
+                    total += (byte)(RpmOffset % 256);
                     total += Duty;
                     total += DutyStatus;
-                    total += (byte)(RpmStatus / WriteDataSize);
-                    total += (byte)(RpmStatus % WriteDataSize);
+                    total += (byte)(RpmStatus / 256);
+                    total += (byte)(RpmStatus % 256);
                     total += Checksum;
 
                     return total == 0;
@@ -679,8 +679,8 @@ namespace Library.Hardware.RTX30
                     byte total = 0;
                     for (int ii = 0; ii < Voltages.Length; ii++)
                     {
-                        total += (byte)(Voltages[ii] / WriteDataSize);
-                        total += (byte)(Voltages[ii] % WriteDataSize);
+                        total += (byte)(Voltages[ii] / 256);
+                        total += (byte)(Voltages[ii] % 256);
                     }
                     total += Checksum;
 
@@ -713,8 +713,8 @@ namespace Library.Hardware.RTX30
                 get
                 {
                     byte total = 0;
-                    total += (byte)(Temp / WriteDataSize);
-                    total += (byte)(Temp % WriteDataSize);
+                    total += (byte)(Temp / 256);
+                    total += (byte)(Temp % 256);
                     total += Checksum;
 
                     return total == 0;
@@ -773,13 +773,13 @@ namespace Library.Hardware.RTX30
                     byte total = 0;
                     for (int ii = 0; ii < ChannelShoutVoltage.Length; ii++)
                     {
-                        total += (byte)(ChannelShoutVoltage[ii] / WriteDataSize);
-                        total += (byte)(ChannelShoutVoltage[ii] % WriteDataSize);
+                        total += (byte)(ChannelShoutVoltage[ii] / 256);
+                        total += (byte)(ChannelShoutVoltage[ii] % 256);
                     }
                     for (int ii = 0; ii < ChannelBusVoltage.Length; ii++)
                     {
-                        total += (byte)(ChannelBusVoltage[ii] / WriteDataSize);
-                        total += (byte)(ChannelBusVoltage[ii] % WriteDataSize);
+                        total += (byte)(ChannelBusVoltage[ii] / 256);
+                        total += (byte)(ChannelBusVoltage[ii] % 256);
                     }
                     total += Checksum;
 
@@ -803,12 +803,12 @@ namespace Library.Hardware.RTX30
                 get
                 {
                     byte total = 0;
-                    total += (byte)(ch1Watt / WriteDataSize);
-                    total += (byte)(ch1Watt % WriteDataSize);
-                    total += (byte)(ch2Watt / WriteDataSize);
-                    total += (byte)(ch2Watt % WriteDataSize);
-                    total += (byte)(ch3Watt / WriteDataSize);
-                    total += (byte)(ch3Watt % WriteDataSize);
+                    total += (byte)(ch1Watt / 256);
+                    total += (byte)(ch1Watt % 256);
+                    total += (byte)(ch2Watt / 256);
+                    total += (byte)(ch2Watt % 256);
+                    total += (byte)(ch3Watt / 256);
+                    total += (byte)(ch3Watt % 256);
                     total += Checksum;
 
                     return total == 0;
@@ -834,16 +834,16 @@ namespace Library.Hardware.RTX30
                 get
                 {
                     byte total = 0;
-                    total += (byte)(EXT8pin_1Watt / WriteDataSize);
-                    total += (byte)(EXT8pin_1Watt % WriteDataSize);
-                    total += (byte)(EXT8pin_2Watt / WriteDataSize);
-                    total += (byte)(EXT8pin_2Watt % WriteDataSize);
-                    total += (byte)(F12V_FWatt / WriteDataSize);
-                    total += (byte)(F12V_FWatt % WriteDataSize);
-                    total += (byte)(EXT8pin_3Watt / WriteDataSize);
-                    total += (byte)(EXT8pin_3Watt % WriteDataSize);
-                    total += (byte)(TotalWatt / WriteDataSize);
-                    total += (byte)(TotalWatt % WriteDataSize);
+                    total += (byte)(EXT8pin_1Watt / 256);
+                    total += (byte)(EXT8pin_1Watt % 256);
+                    total += (byte)(EXT8pin_2Watt / 256);
+                    total += (byte)(EXT8pin_2Watt % 256);
+                    total += (byte)(F12V_FWatt / 256);
+                    total += (byte)(F12V_FWatt % 256);
+                    total += (byte)(EXT8pin_3Watt / 256);
+                    total += (byte)(EXT8pin_3Watt % 256);
+                    total += (byte)(TotalWatt / 256);
+                    total += (byte)(TotalWatt % 256);
                     total += Checksum;
 
                     return total == 0;

@@ -45,8 +45,7 @@ namespace Library.Hardware.RTX30
 		private const int PulseColorMax = 7;
 		private const int ColorStackColorMax = 7;
 		/// <summary>
-		/// Payload size of one external SPI page; checksum code also uses it as a divisor, where /
-		/// 256 gives the high byte of a ushort and % 256 the low byte.
+		/// Payload size of one external SPI page.
 		/// </summary>
 		public const int WriteDataSize = 256;
 
