@@ -40,7 +40,7 @@ namespace Library.Hardware.RTX30
 			if (ret)
 			{
 				ret = NormalRead((byte)cmd, ref protocol);
-				if (ret && protocol.Length == (byte)4)
+				if (ret && protocol.Length == 4)
 				{
 					ret = protocol.Data[0] == (enable ? 0xFC : 0xFE);
 				}
@@ -58,7 +58,7 @@ namespace Library.Hardware.RTX30
 
 			if (!IsInitialized) { return ret; }
 
-			for (int tryCount = 0; tryCount < (int)_tryCount; tryCount++)
+			for (int tryCount = 0; tryCount < _tryCount; tryCount++)
 			{
 				var data2 = new byte[1];
 				lock (_locker)
@@ -71,7 +71,7 @@ namespace Library.Hardware.RTX30
 					data = data2[0];
 					break;
 				}
-				System.Threading.Thread.Sleep((int)50);
+				System.Threading.Thread.Sleep(50);
 			}
 
 			return ret;
@@ -82,8 +82,8 @@ namespace Library.Hardware.RTX30
 
 			if (!IsInitialized) { return ret; }
 
-			int retry = bRetry ? (int)_tryCount : 1;
-			for (int tryCount = 0; tryCount < (int)retry; tryCount++)
+			int retry = bRetry ? _tryCount : 1;
+			for (int tryCount = 0; tryCount < retry; tryCount++)
 			{
 				var data2 = new byte[1] { data };
 				lock (_locker)
@@ -96,7 +96,7 @@ namespace Library.Hardware.RTX30
 					break;
 				}
 
-				System.Threading.Thread.Sleep((int)50);
+				System.Threading.Thread.Sleep(50);
 			}
 
 			return ret;
@@ -124,7 +124,7 @@ namespace Library.Hardware.RTX30
 					break;
 				}
 
-				System.Threading.Thread.Sleep((int)5);
+				System.Threading.Thread.Sleep(5);
 			}
 
 			return ret;
@@ -136,8 +136,8 @@ namespace Library.Hardware.RTX30
 
 			if (!IsInitialized) { return ret; }
 
-			int retry = bRetry ? (int)_tryCount : 1;
-			for (int tryCount = 0; tryCount < (int)retry; tryCount++)
+			int retry = bRetry ? _tryCount : 1;
+			for (int tryCount = 0; tryCount < retry; tryCount++)
 			{
 				// Serialized again on each retry, which gives the same bytes each time.
 				var dataBytes = StructToByteArrayConverter.Serialize(data);
@@ -151,7 +151,7 @@ namespace Library.Hardware.RTX30
 				{
 					break;
 				}
-				System.Threading.Thread.Sleep((int)50);
+				System.Threading.Thread.Sleep(50);
 			}
 
 			return ret;

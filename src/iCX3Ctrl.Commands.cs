@@ -1351,7 +1351,7 @@ namespace Library.Hardware.RTX30
             }
 
             var protocol = new ReadINA3221Step();
-            var ret = NormalRead((byte)cmd, ref protocol);
+            var ret = NormalRead(cmd, ref protocol);
 			if (ret)
 			{
                 ch1Short = protocol.ChannelShout[0];
@@ -1382,7 +1382,7 @@ namespace Library.Hardware.RTX30
 			}
 
 			var protocol = new ReadINA3221Voltage();
-			var ret = NormalRead((byte)cmd, ref protocol);
+			var ret = NormalRead(cmd, ref protocol);
 			if (ret && protocol.IsVerified)
 			{
 				ch1Voltage = protocol.ChannelShoutVoltage[0];
@@ -1418,7 +1418,7 @@ namespace Library.Hardware.RTX30
 			}
 
 			var protocol = new ReadINA3221Watt();
-			var ret = NormalRead((byte)cmd, ref protocol);
+			var ret = NormalRead(cmd, ref protocol);
 			if (ret && protocol.IsVerified)
 			{
 				// Tenths of a watt: 1234 becomes 123.4 W.

@@ -62,7 +62,7 @@ namespace Library.Hardware.RTX30
         public class ThreeCommandProtocol
         {
             public byte Length;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)3)] 
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)] 
             public byte[] Data;
 
             public ThreeCommandProtocol() { }
@@ -80,7 +80,7 @@ namespace Library.Hardware.RTX30
         public class FourCommandProtocol
         {
             public byte Length;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)4)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
             public byte[] Data;
 
             public FourCommandProtocol() { }
@@ -189,7 +189,7 @@ namespace Library.Hardware.RTX30
                         total += (byte)(Data[ii] % 256);
                     }
 
-                    total += (byte)Checksum;
+                    total += Checksum;
 
                     return total == 0;
                 }
@@ -259,7 +259,7 @@ namespace Library.Hardware.RTX30
         public class ProfileFlashProtocol
         {
             public byte Length;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)4)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
             public byte[] Data;
             public ProfileFlashProtocol() { }
 
@@ -298,7 +298,7 @@ namespace Library.Hardware.RTX30
         public class EnableWriteProtocol
         {
             public byte Length;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)4)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
             public byte[] Data;
             public EnableWriteProtocol() { }
 

@@ -100,7 +100,7 @@ namespace Library.Hardware.RTX30
 
 				var protocol = new EnableWriteProtocol();
 				ret = NormalRead((byte)cmd, ref protocol);
-				if (ret && protocol.Length == (byte)4)
+				if (ret && protocol.Length == 4)
 				{
 					ret = protocol.Data[0] == 0xFC;
 				}
