@@ -858,7 +858,7 @@ namespace Library.Hardware.RTX30
 			ret = NormalRead((byte)cmd, ref protocol);
 			if (ret)
 			{
-				isReverse = protocol.Data == 1 ? true : false;
+				isReverse = protocol.Data == 1;
 			}
 
 			return ret;
@@ -947,7 +947,7 @@ namespace Library.Hardware.RTX30
 				var data = protocol.Data;
 				foreach (var d in data)
 				{
-					useds.Add(d == 1 ? true : false);
+					useds.Add(d == 1);
 				}
 			}
 			else
@@ -1053,7 +1053,7 @@ namespace Library.Hardware.RTX30
 				var data = protocol.Data;
 				foreach (var d in data)
 				{
-					useds.Add(d == 1 ? true : false);
+					useds.Add(d == 1);
 				}
 			}
 			else
@@ -1477,10 +1477,10 @@ namespace Library.Hardware.RTX30
 			if (ret)
 			{
 				// Each output is true when its rail is not in the good state.
-				pcie12V = (protocol.PCIE12V == (byte)Test12Led.Get12VStatusGood) ? false : true;
-				pin6_12V = (protocol.PIN6_12V == (byte)Test12Led.Get12VStatusGood) ? false : true;
-				pin81_12V = (protocol.PIN81_12V == (byte)Test12Led.Get12VStatusGood) ? false : true;
-				pin82_12V = (protocol.PIN82_12V == (byte)Test12Led.Get12VStatusGood) ? false : true;
+				pcie12V = protocol.PCIE12V != (byte)Test12Led.Get12VStatusGood;
+				pin6_12V = protocol.PIN6_12V != (byte)Test12Led.Get12VStatusGood;
+				pin81_12V = protocol.PIN81_12V != (byte)Test12Led.Get12VStatusGood;
+				pin82_12V = protocol.PIN82_12V != (byte)Test12Led.Get12VStatusGood;
 			}
 
 			return ret;
@@ -1494,11 +1494,11 @@ namespace Library.Hardware.RTX30
 			var ret = NormalRead((byte)cmd, ref protocol);
 			if(ret)
 			{
-				mode = (protocol.TestModeFlag == (byte)Test12Led.EnterTestMode) ? true : false;
-				pcie = (protocol.PCIE12V == (byte)Test12Led.LEDON) ? true : false;
-				pin6 = (protocol.PIN6_12V == (byte)Test12Led.LEDON) ? true : false;
-				pin81 = (protocol.PIN81_12V == (byte)Test12Led.LEDON) ? true : false;
-				pin82 = (protocol.PIN82_12V == (byte)Test12Led.LEDON) ? true : false;
+				mode = protocol.TestModeFlag == (byte)Test12Led.EnterTestMode;
+				pcie = protocol.PCIE12V == (byte)Test12Led.LEDON;
+				pin6 = protocol.PIN6_12V == (byte)Test12Led.LEDON;
+				pin81 = protocol.PIN81_12V == (byte)Test12Led.LEDON;
+				pin82 = protocol.PIN82_12V == (byte)Test12Led.LEDON;
 			}
 
 			return ret;
