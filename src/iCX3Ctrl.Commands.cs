@@ -345,8 +345,7 @@ namespace Library.Hardware.RTX30
 			ReadOLEDTemp = ReadOLEDTempOriginal;
 			ReadVoltages = ReadVoltagesOriginal;
 
-			var productID = protocol.ProductID;
-			if(productID == ProductID.E223_KINGPIN)
+			if(protocol.ProductID == ProductID.E223_KINGPIN)
 			{
 				PatchKINGPIN(protocol);
 			}
@@ -944,8 +943,7 @@ namespace Library.Hardware.RTX30
 			ret = NormalRead((byte)cmd, ref protocol);
 			if (ret && protocol.Length == (byte)(Marshal.SizeOf(typeof(ThreeCommandProtocol)) - 1))
 			{
-				var data = protocol.Data;
-				foreach (var d in data)
+				foreach (var d in protocol.Data)
 				{
 					useds.Add(d == 1);
 				}
@@ -1050,8 +1048,7 @@ namespace Library.Hardware.RTX30
 			ret = NormalRead((byte)cmd, ref protocol);
 			if (ret && protocol.Length == (byte)(Marshal.SizeOf(typeof(EightCommandProtocol)) - 1))
 			{
-				var data = protocol.Data;
-				foreach (var d in data)
+				foreach (var d in protocol.Data)
 				{
 					useds.Add(d == 1);
 				}

@@ -60,12 +60,6 @@ namespace Library.Hardware.RTX30
 
 			uint _adr = adrStart;
 
-			int blkCnt = chunk.Length/ WriteDataSize;
-			if(chunk.Length % WriteDataSize != 0)
-			{
-				blkCnt++;
-			}
-
 			// loop write
 			var iLeft = chunk.Length;
 			int iBlock = 0;

@@ -275,18 +275,13 @@ namespace Library.Hardware.RTX30
             {
                 Length = 4;
 
-                Command cmd = (Command)command;
-                switch (cmd)
+                switch ((Command)command)
                 {
                     case Command.SaveNowProfile:
-                        Data = new byte[4] { 0x9E, 0xEB, 0x00, (byte)command };
-                        break;
                     case Command.LoadProfileFromFlash:
                     case Command.LoadDefaultProfile:
                     case Command.SaveDefaultLEDProfileToFlash:
                     case Command.SaveDefaultOLEDProfileToFlash:
-                        Data = new byte[4] { 0x9E, 0xEB, 0x00, (byte)command };
-                        break;
                     case Command.SaveDefaultProfiletoFlash:
                         Data = new byte[4] { 0x9E, 0xEB, 0x00, (byte)command };
                         break;
