@@ -60,15 +60,15 @@ namespace Library.Hardware.RTX30
 
 			for (int tryCount = 0; tryCount < _tryCount; tryCount++)
 			{
-				var data2 = new byte[1];
+				var dataBytes = new byte[1];
 				lock (_locker)
 				{
-					ret = _nvapi.getNormalRead(GpuIndex, SlaveAddr, reg, data2, _portId);
+					ret = _nvapi.getNormalRead(GpuIndex, SlaveAddr, reg, dataBytes, _portId);
 				}
 
 				if (ret)
 				{
-					data = data2[0];
+					data = dataBytes[0];
 					break;
 				}
 				System.Threading.Thread.Sleep(50);
@@ -85,10 +85,10 @@ namespace Library.Hardware.RTX30
 			int retry = bRetry ? _tryCount : 1;
 			for (int tryCount = 0; tryCount < retry; tryCount++)
 			{
-				var data2 = new byte[1] { data };
+				var dataBytes = new byte[1] { data };
 				lock (_locker)
 				{
-					ret = _nvapi.setNormalWrite(GpuIndex, SlaveAddr, reg, data2, _portId);
+					ret = _nvapi.setNormalWrite(GpuIndex, SlaveAddr, reg, dataBytes, _portId);
 				}
 
 				if (ret)

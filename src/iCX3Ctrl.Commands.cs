@@ -397,14 +397,14 @@ namespace Library.Hardware.RTX30
 
 			ret = false;
 			// Read again because the chip should now report a loader ID after the switch.
-			if (ReadInformation(out _, out ProductID productID_, out _, out _))
+			if (ReadInformation(out _, out ProductID currentProductID, out _, out _))
 			{
-				if (productID_ == ProductID.E221_ICX3 || productID_ == ProductID.IAP || 
-					productID_ == ProductID.E223_ICX3 || productID_ == ProductID.IAP_KINGPIN)
+				if (currentProductID == ProductID.E221_ICX3 || currentProductID == ProductID.IAP || 
+					currentProductID == ProductID.E223_ICX3 || currentProductID == ProductID.IAP_KINGPIN)
 				{
 					ret = true;
 				}
-				else if (productID_ == ProductID.E221_XC3)
+				else if (currentProductID == ProductID.E221_XC3)
 				{
 					return StatusCode.STATUS_ENTER_IAP_MODE_FAILED_STILL_IN_E221_XC3;
 				}
@@ -441,7 +441,7 @@ namespace Library.Hardware.RTX30
 
 				// Example: index 1 gives 32768 + 32768 = 65536.
 				var address = (uint)((int)AP_BASE + (index * SECTOR_SIZE));
-				var ret2 = false;
+				var isAddressSet = false;
 				for (int ii = 0; ii < RETRY_COUNT; ii++)
 				{
 					// Set the flash address
@@ -452,14 +452,14 @@ namespace Library.Hardware.RTX30
 						{
 							if (address == flashAddress)
 							{
-								ret2 = true;
+								isAddressSet = true;
 								break;
 							}
 						}
 					}
 				}
 
-				if(!ret2) { return StatusCode.STATUS_SET_FLASH_ADDRESS_FAILED; }
+				if(!isAddressSet) { return StatusCode.STATUS_SET_FLASH_ADDRESS_FAILED; }
 
 				// Reset checksum
 				if (!ResetChecksum(0u)) { return StatusCode.STATUS_RESET_CHECKSUM_FAILED; }
@@ -470,12 +470,12 @@ namespace Library.Hardware.RTX30
 				{
 					list.Clear();
 					var offset = (index * SECTOR_SIZE) + (ii * BLOCK_SIZE);
-					var count2 = Math.Min(BLOCK_SIZE, data.Length - offset);
+					var blockLength = Math.Min(BLOCK_SIZE, data.Length - offset);
 					// A short last sector ends here, and its last block may be shorter than 32
 					// bytes.
-					if (count2 <= 0) { break; }
+					if (blockLength <= 0) { break; }
 
-					for (int jj = 0; jj < count2; jj++)
+					for (int jj = 0; jj < blockLength; jj++)
 					{
 						list.Add(data[offset + jj]);
 						// Added before the write is confirmed, so a failed SetFlashData retry does
@@ -490,9 +490,9 @@ namespace Library.Hardware.RTX30
 						if (SetFlashData(list))
 						{
 							// Read checksum
-							if (ReadChecksum(out uint checksum2))
+							if (ReadChecksum(out uint chipChecksum))
 							{
-								if (checksum == checksum2)
+								if (checksum == chipChecksum)
 								{
 									// Progress value = sector * 1024 + block.
 									FirmwareUpdating?.Invoke(this, (index * BLOCK_COUNT) + ii);
@@ -518,9 +518,9 @@ namespace Library.Hardware.RTX30
 					}
 				}
 
-				if (ReadChecksum(out uint checksum3))
+				if (ReadChecksum(out uint sectorChecksum))
 				{
-					if (checksum != checksum3)
+					if (checksum != sectorChecksum)
 					{
 						return StatusCode.STATUS_CHECKSUM_ERROR;
 					}

@@ -11,14 +11,14 @@ namespace Library.Hardware.RTX30
 {
     public partial class iCX3Ctrl
     {
-		public bool UpdateFlashData(uint _startAddress, string fullname)
+		public bool UpdateFlashData(uint startAddress, string fullname)
 		{
 			var ret = true;
 			using (var fs = new FileStream(fullname, FileMode.Open, FileAccess.Read))
 			{
 				using(var br = new BinaryReader(fs,Encoding.ASCII))
 				{
-					uint adrStart = _startAddress;
+					uint adrStart = startAddress;
 					int blockCount = 0;
 
 					// Writes the file in 4 KB SPI sectors; a final partial chunk is padded with
@@ -58,7 +58,7 @@ namespace Library.Hardware.RTX30
 				return false;
 			}
 
-			uint _adr = adrStart;
+			uint address = adrStart;
 
 			// loop write
 			var iLeft = chunk.Length;
@@ -74,7 +74,7 @@ namespace Library.Hardware.RTX30
 				// method at once.
 				for (int ii = 0; ii < 5; ii++)
 				{
-					ret = SpiSetFlashAddressData(_adr, list);
+					ret = SpiSetFlashAddressData(address, list);
 					if (!ret)
 					{
 						return false;
@@ -95,14 +95,14 @@ namespace Library.Hardware.RTX30
 				// check data
 				if (isVerify)
 				{
-					ret = verifyData(_adr, list);
+					ret = verifyData(address, list);
 					if (!ret)
 					{
 						return false;
 					}
 				}
 
-				_adr += WriteDataSize;
+				address += WriteDataSize;
 				iBlock++;
 				// Can go negative on the last partial page, which ends the loop.
 				iLeft -= WriteDataSize;

@@ -166,8 +166,8 @@ namespace Library.Hardware.RTX30
 				modeLengths[ii] = 0xFF;
 			}
 			// Sync is always sent when all zones are selected.
-			bool dummySync = (zones == LedZone.All) || sync;
-			var protocol = new LedLightEffectModeProtocol(modes, modeLengths, dummySync);
+			bool sendSync = (zones == LedZone.All) || sync;
+			var protocol = new LedLightEffectModeProtocol(modes, modeLengths, sendSync);
 			ret = NormalWrite((byte)cmd, protocol);
 			if (ret)
 			{ 

@@ -70,9 +70,9 @@ namespace Library.Hardware.RTX30
 				System.Threading.Thread.Sleep(120);
 
 				// Reload Command
-				var cmd2 = Command.LoadProfileFromFlash;
-				protocol = new ProfileFlashProtocol((byte)cmd2);
-				ret = NormalWrite((byte)cmd2, protocol);
+				var reloadCmd = Command.LoadProfileFromFlash;
+				protocol = new ProfileFlashProtocol((byte)reloadCmd);
+				ret = NormalWrite((byte)reloadCmd, protocol);
 
 				if (ret)
 				{
